@@ -81,7 +81,7 @@ namespace prilenor
         public static extern void FTRTerminate();
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern uint FTRSetParam(uint Param, IntPtr Value);
+        public static extern uint FTRSetParam(uint Param, nint Value);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint FTRGetParam(uint Param, ref uint pValue);
