@@ -14,9 +14,9 @@ using Xunit;
 
 namespace prilenor.Tests
 {
-    // The real Form1, run as Program.Main runs it, with the
-    // backend stand-in on http://localhost:3000 when asked for. Its controls are found
-    // in the window's Controls tree by what they show when the window opens.
+    // The real Form1, run as Program.Main runs it, with the backend stand-in on
+    // http://localhost:3000 when asked for. Its controls are found in the window's
+    // Controls tree by what they show when the window opens.
     public sealed class Terminal : IDisposable
     {
         public static readonly string FingerPath = Path.Combine(Path.GetTempPath(), $"finger-{Guid.NewGuid():N}");
@@ -73,7 +73,7 @@ namespace prilenor.Tests
             Form = new Form1();
             var all = Descendants(Form).ToList();
             Log = all.OfType<RichTextBox>().Single();
-            Search = all.OfType<TextBox>().Single(c => !(c is RichTextBox));
+            Search = all.OfType<TextBox>().Single();
             Staff = all.OfType<ComboBox>().Single();
             Enrol = all.OfType<Button>().Single(b => b.Text.Contains("Enrol"));
             Exit = all.OfType<Button>().Single(b => b.Text.Contains("Close Terminal"));
