@@ -78,19 +78,19 @@ namespace prilenor
                 {
                     uint initResult = BiometricSDK.FTRInitialize();
 
-                    if (initResult == 0u || initResult == 3u)
+                    if (initResult == BiometricSDK.FTR_RETCODE_OK || initResult == BiometricSDK.FTR_RETCODE_ALREADY_IN_USE)
                     {
                         _sdkInitialized = true;
                         // Set frame source
-                        uint result = BiometricSDK.FTRSetParam(4u, 1);
-                        LogToConsole($"Frame source set result: {result}", result == 0 ? Color.LightGreen : Color.Red);
+                        uint result = BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_CB_FRAME_SOURCE, (nint)BiometricSDK.FSD_FUTRONIC_USB);
+                        LogToConsole($"Frame source set result: {result}", result == BiometricSDK.FTR_RETCODE_OK ? Color.LightGreen : Color.Red);
 
                         // SET CALLBACK for finger detection
                         IntPtr callbackPtr = Marshal.GetFunctionPointerForDelegate(_cachedCallback);
-                        BiometricSDK.FTRSetParam(5u, callbackPtr);
+                        BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_CB_CONTROL, callbackPtr);
 
-                        BiometricSDK.FTRSetParam(14u, 3);
-                        BiometricSDK.FTRSetParam(10u, 3);
+                        BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_VERSION, (nint)BiometricSDK.FTR_VERSION_CURRENT);
+                        BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_MAX_MODELS, 3);
 
                         LogToConsole("✅ Scanner initialized successfully.", Color.LightGreen);
                         
@@ -123,9 +123,9 @@ namespace prilenor
             try
             {
                 uint width = 0, height = 0, dataSize = 0;
-                BiometricSDK.FTRGetParam(1u, ref width);
-                BiometricSDK.FTRGetParam(2u, ref height);
-                BiometricSDK.FTRGetParam(3u, ref dataSize);
+                BiometricSDK.FTRGetParam(BiometricSDK.FTR_PARAM_IMAGE_WIDTH, ref width);
+                BiometricSDK.FTRGetParam(BiometricSDK.FTR_PARAM_IMAGE_HEIGHT, ref height);
+                BiometricSDK.FTRGetParam(BiometricSDK.FTR_PARAM_IMAGE_SIZE, ref dataSize);
                 
                 if (width > 0 && height > 0)
                 {
@@ -298,10 +298,10 @@ namespace prilenor
             
             try
             {
-                BiometricSDK.FTRSetParam(10u, 1);
+                BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_MAX_MODELS, 1);
                 
                 uint templateSize = 0;
-                BiometricSDK.FTRGetParam(6u, ref templateSize);
+                BiometricSDK.FTRGetParam(BiometricSDK.FTR_PARAM_MAX_TEMPLATE_SIZE, ref templateSize);
                 
                 if (templateSize == 0)
                 {
@@ -323,14 +323,14 @@ namespace prilenor
                 {
                     try
                     {
-                        enrollResult = BiometricSDK.FTREnrollX(IntPtr.Zero, 3u, ref template, ref enrollData);
+                        enrollResult = BiometricSDK.FTREnrollX(IntPtr.Zero, BiometricSDK.FTR_PURPOSE_ENROLL, ref template, ref enrollData);
                         captureCompleted = true;
                     }
                     catch { captureCompleted = false; }
                 }, token);
                 
                 // Only process if capture completed successfully and we were actually scanning
-                if (captureCompleted && enrollResult == 0u && !_cancelHardwareScan && !token.IsCancellationRequested)
+                if (captureCompleted && enrollResult == BiometricSDK.FTR_RETCODE_OK && !_cancelHardwareScan && !token.IsCancellationRequested)
                 {
                     _isProcessingFinger = true;
                     _isWaitingForFinger = false;
@@ -432,12 +432,12 @@ namespace prilenor
             
             // Set the base template (captured template)
             uint baseSetResult = BiometricSDK.FTRSetBaseTemplate(ref capturedTemplate);
-            if (baseSetResult != 0u)
+            if (baseSetResult != BiometricSDK.FTR_RETCODE_OK)
             {
                 return -1;
             }
             
-            BiometricSDK.FTRSetParam(7u, 21474837);
+            BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_MAX_FAR_REQUESTED, (nint)BiometricSDK.FTR_FARN_DEFAULT);
             
             int count = _localCache.Count;
             int recordSize = Marshal.SizeOf(typeof(BiometricSDK.FTR_IDENTIFY_RECORD));
@@ -497,7 +497,7 @@ namespace prilenor
                     // Use FTRIdentifyN for batch matching
                     uint identifyResult = BiometricSDK.FTRIdentifyN(ref array, ref nMatched, ref matchedXArray);
                     
-                    if (identifyResult == 0u && nMatched > 0)
+                    if (identifyResult == BiometricSDK.FTR_RETCODE_OK && nMatched > 0)
                     {
                         var matchedRecord = Marshal.PtrToStructure<BiometricSDK.FTR_MATCHED_X_RECORD>(pMatchedXRecords);
                         string userIdStr = Encoding.ASCII.GetString(matchedRecord.KeyValue).TrimEnd('\0');
@@ -528,7 +528,7 @@ namespace prilenor
         {
             try
             {
-                if ((stateMask & 2u) != 0 && signal == 1u)
+                if ((stateMask & BiometricSDK.FTR_STATE_SIGNAL_PROVIDED) != 0 && signal == BiometricSDK.FTR_SIGNAL_TOUCH_SENSOR)
                 {
                     if (!_isProcessingFinger && !_isWaitingForFinger)
                     {
@@ -539,8 +539,7 @@ namespace prilenor
                 // Respond 1 to cancel the ongoing operation, 2 to continue
                 if (pResponse != IntPtr.Zero)
                 {
-                    int cancelCode = _cancelHardwareScan ? 1 : 2;
-                    Marshal.WriteInt32(pResponse, cancelCode);
+                    Marshal.WriteInt32(pResponse, (int)(_cancelHardwareScan ? BiometricSDK.FTR_CB_RESP_CANCEL : BiometricSDK.FTR_CB_RESP_CONTINUE));
                 }
             }
             catch { }
@@ -575,17 +574,17 @@ namespace prilenor
                 await Task.Run(async () =>
                 {
                     // CONFIGURE READER FOR ENROLLMENT
-                    BiometricSDK.FTRSetParam(4u, 1);
+                    BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_CB_FRAME_SOURCE, (nint)BiometricSDK.FSD_FUTRONIC_USB);
                     
                     // Set callback for enrollment
                     IntPtr enrollCallbackPtr = Marshal.GetFunctionPointerForDelegate(_cachedCallback);
-                    BiometricSDK.FTRSetParam(5u, enrollCallbackPtr);
+                    BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_CB_CONTROL, enrollCallbackPtr);
                     
-                    BiometricSDK.FTRSetParam(10u, 3);
-                    BiometricSDK.FTRSetParam(14u, 3);
+                    BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_MAX_MODELS, 3);
+                    BiometricSDK.FTRSetParam(BiometricSDK.FTR_PARAM_VERSION, (nint)BiometricSDK.FTR_VERSION_CURRENT);
                     
                     uint templateSize = 0;
-                    BiometricSDK.FTRGetParam(6u, ref templateSize);
+                    BiometricSDK.FTRGetParam(BiometricSDK.FTR_PARAM_MAX_TEMPLATE_SIZE, ref templateSize);
                     IntPtr pTemplateData = Marshal.AllocHGlobal((int)templateSize);
                     
                     var template = new BiometricSDK.FTR_DATA { dwSize = templateSize, pData = pTemplateData };
@@ -596,9 +595,9 @@ namespace prilenor
                         LogToConsole("Native enrollment processing armed. Awaiting scanner contact...", Color.SkyBlue);
                         _synthesizer.SpeakAsync("Please place your finger on the scanner");
                         
-                        uint enrollResult = BiometricSDK.FTREnrollX(IntPtr.Zero, 3u, ref template, ref enrollData);
+                        uint enrollResult = BiometricSDK.FTREnrollX(IntPtr.Zero, BiometricSDK.FTR_PURPOSE_ENROLL, ref template, ref enrollData);
                         
-                        if (enrollResult == 0u && !_cancelHardwareScan)
+                        if (enrollResult == BiometricSDK.FTR_RETCODE_OK && !_cancelHardwareScan)
                         {
                             LogToConsole($"Enrollment complete! Quality: {enrollData.dwQuality}/10", Color.LightGreen);
                             _synthesizer.SpeakAsync("Enrollment complete");
