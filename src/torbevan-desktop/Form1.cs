@@ -547,8 +547,7 @@ namespace prilenor
 
         private async void btnEnroll_Click(object? sender, EventArgs e)
         {
-            var selObj = cmbStaff.SelectedItem;
-            if (selObj is not DropdownItem sel)
+            if (cmbStaff.SelectedItem is not DropdownItem sel)
             {
                 LogToConsole("Validation Alert: Target a profile match.", Color.Orange);
                 return;
